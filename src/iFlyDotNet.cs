@@ -22,6 +22,26 @@ namespace iFlyDotNet
         ISR_AUDIO_SAMPLE_VALIDBITS = 0x7F
     }
 
+    public enum ErrorCode//错误代码
+    {
+        MSP_SUCCESS = 0,
+        MSP_ERROR_INVALID_PARA = 10106,
+        MSP_ERROR_INVALID_HANDLE = 10108,
+        MSP_ERROR_NOT_INIT = 10111
+    }
+
+    public enum EpStatus//端点检测状态
+    {
+        ISR_EP_NULL = -1
+    }
+
+    public enum RecogStatus//识别状态
+    {
+        ISR_REC_NULL = -1,
+        ISR_REC_STATUS_SUCCESS = 0,
+        ISR_REC_STATUS_SPEECH_COMPLETE = 5
+    }
+
     public class iFlyISR
     {
         public string appid;
@@ -30,7 +50,7 @@ namespace iFlyDotNet
         /// <summary>
         /// Device 0 records 16 kHz, 16-bit mono, matching the format expected of file input.
         /// </summary>
-        WaveInStream wis = new WaveInStream(0, new WaveFormat(16000, 16, 1), null);
+        WaveIn wis = new WaveIn(WaveCallbackInfo.FunctionCallback()) { DeviceNumber = 0, WaveFormat = new WaveFormat(16000, 16, 1) };
 
         const int BUFFER_NUM = 20480;//缓冲大小
         const int waitTime = 1000;//1000毫秒
