@@ -63,6 +63,22 @@ public class ISRTests
         Assert.Contains("forward", string.Concat(results));
     }
 
+    // The microphone stand-in hears the recording that WAVEIN_FILE names, then silence.
+    [Fact]
+    public void RecordingBringsTheWordsAndEnds()
+    {
+        Environment.SetEnvironmentVariable("WAVEIN_FILE", Data + "goforward.raw");
+        var results = new List<string>();
+        var ended = new ManualResetEvent(false);
+        var heard = new ManualResetEvent(false);
+        var isr = Open(results, ended);
+        isr.DataArrived += (s, e) => { if (e.result.Contains("forward")) heard.Set(); };
+        isr.StartRecoding();
+        Assert.True(heard.WaitOne(60000));
+        isr.StopRecoding();
+        Assert.True(ended.WaitOne(0));
+    }
+
     [Theory]
     [InlineData("/nonexistent/audio.wav")]
     [InlineData(Data + "goforward.raw")]
