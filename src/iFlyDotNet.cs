@@ -105,8 +105,8 @@ namespace iFlyDotNet
         public void Audio2TxtAsync(string inFile, string outFile = null)
         {
             dltSpeek dlt = new dltSpeek(Audio2Txt);
-            // The delegate result is never collected with EndInvoke; errors are already caught and
-            // printed inside Audio2Txt.
+            // The delegate result is never collected with EndInvoke; errors are printed inside
+            // Audio2Txt and go no further.
             dlt.BeginInvoke(inFile, outFile, null, null);
         }
 
@@ -114,6 +114,8 @@ namespace iFlyDotNet
         {
             int ret = 0;
             string rsTxt = "";
+            FileStream fs = null;
+            IntPtr data = IntPtr.Zero;
             try
             {
                    if (!File.Exists(inFile)) 
@@ -122,14 +124,14 @@ namespace iFlyDotNet
                         inFile.Substring(inFile.Length - 3, 3).ToUpper() != "PCM")  
                         throw new Exception("音频文件格式不对！"); 
 
-                    FileStream fs = new FileStream(inFile, FileMode.Open);//打开文件
+                    fs = new FileStream(inFile, FileMode.Open, FileAccess.Read);//打开文件
                     // A WAV file is assumed to carry a 44-byte header before the PCM samples, so
                     // reading starts after it; any other header size feeds header bytes to the
                     // engine as audio.
                     if (inFile.Substring(inFile.Length - 3, 3).ToUpper() == "WAV") fs.Position = 44;//wav的文件头是44个字节，需要去除
 
                     byte[] bs = new byte[BUFFER_NUM];//缓冲大小
-                    IntPtr data = Marshal.AllocHGlobal(BUFFER_NUM);
+                    data = Marshal.AllocHGlobal(BUFFER_NUM);
                     int buffLen=0;
                     AudioStatus audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_CONTINUE;
                     EpStatus episode_stat = EpStatus.ISR_EP_NULL;
@@ -157,10 +159,9 @@ namespace iFlyDotNet
                             if (src_result != IntPtr.Zero)
                             {
                                 string rs = iFlyTTS.Ptr2Str(src_result);
-                                // DataArrived is invoked directly, so a handler must be attached
-                                // before calling Audio2Txt; with Audio2TxtAsync it runs on a
-                                // thread-pool thread, not the UI thread.
-                                DataArrived.Invoke(this, new DataArrivedEventArgs(rs));
+                                // With Audio2TxtAsync DataArrived runs on a thread-pool thread,
+                                // not the UI thread.
+                                DataArrived?.Invoke(this, new DataArrivedEventArgs(rs));
                                 rsTxt += rs;
                                 Console.WriteLine("返回部分结果！:" + rs);
                             }   
@@ -175,14 +176,13 @@ namespace iFlyDotNet
                     #region 音频数据写入结束
                     audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_LAST;
                     // The session is closed by one more write flagged ISR_AUDIO_SAMPLE_LAST; the
-                    // length is 1, so one byte from the still-allocated buffer goes with it, and
-                    // the buffer must be freed only after this call.
+                    // length is 1, so one byte from the still-allocated buffer goes with it; the
+                    // buffer is freed in the finally block.
                     ret = ASRDll.QISRAudioWrite(sess_id, data, 1, audio_stat,
                             ref episode_stat, ref srec_stat);
 
                     if (ret != 0) throw new Exception("QISRAudioWrite write last audio err,errCode=" + ((ErrorCode)ret).ToString("G"));
 
-                    Marshal.FreeHGlobal(data);
                     #endregion
 
                     #region 读取缓存区的数据
@@ -194,7 +194,7 @@ namespace iFlyDotNet
                         if (src_result != IntPtr.Zero)
                         {
                             string rs = iFlyTTS.Ptr2Str(src_result);
-                            DataArrived.Invoke(this, new DataArrivedEventArgs(rs));
+                            DataArrived?.Invoke(this, new DataArrivedEventArgs(rs));
                             rsTxt += rs;
                             Console.WriteLine("传完音频后返回结果！:" + rs);
                         }
@@ -217,17 +217,17 @@ namespace iFlyDotNet
 
                  
             }
-            catch (Exception e) { Console.WriteLine(e.Message); }
+            catch (Exception e) { Console.WriteLine(e.Message); throw; }
             finally
             {
+                if (fs != null) fs.Close();
+                Marshal.FreeHGlobal(data);
                 #region 关闭Session
                 // Session end and engine shutdown run even after an error, so this instance cannot
                 // be reused for another conversion or for recording afterwards.
                 ret = ASRDll.QISRSessionEnd(sess_id, string.Empty);
                 ret = ASRDll.QISRFini();
-                // ISREnd is raised without a null check; a caller must subscribe before
-                // converting, or this throws inside the finally block.
-                ISREnd.Invoke(this, new EventArgs());
+                ISREnd?.Invoke(this, new EventArgs());
                 #endregion
 
             }
@@ -255,6 +255,7 @@ namespace iFlyDotNet
             #endregion
 
             #region 读取缓存区的数据
+            int repeat = 0;
             do
             {
                 IntPtr src_result = ASRDll.QISRGetResult(sess_id, ref rec_stat,
@@ -263,18 +264,18 @@ namespace iFlyDotNet
                 if (src_result != IntPtr.Zero)
                      {
                          string rs = iFlyTTS.Ptr2Str(src_result);
-                         DataArrived.Invoke(this, new DataArrivedEventArgs(rs));
+                         DataArrived?.Invoke(this, new DataArrivedEventArgs(rs));
                          Console.WriteLine("传完音频后返回结果！-->" + rs);
                      }
                  System.Threading.Thread.Sleep(200);
                
-            } while (rec_stat != RecogStatus.ISR_REC_STATUS_SPEECH_COMPLETE);
+            } while (rec_stat != RecogStatus.ISR_REC_STATUS_SPEECH_COMPLETE && repeat++ < 30);
             #endregion
 
             #region 关闭Session
             ret = ASRDll.QISRSessionEnd(sess_id, string.Empty);
             ret = ASRDll.QISRFini();
-            ISREnd.Invoke(this, new EventArgs());
+            ISREnd?.Invoke(this, new EventArgs());
             #endregion
         }
 
@@ -287,8 +288,7 @@ namespace iFlyDotNet
             //录音数据到达时的事件触发，音频数据e并不是非托管的指针地址，所以要把e复制到非托管内存
             Console.WriteLine("" + DateTime.Now + ":" + DateTime.Now.Millisecond);
             int ret = 0;
-            // The allocation is freed at the end only on the success path; an error from
-            // QISRAudioWrite throws before FreeHGlobal.
+            // The allocation is freed as soon as QISRAudioWrite has taken the audio.
             IntPtr data = Marshal.AllocHGlobal(e.BytesRecorded);
             AudioStatus audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_CONTINUE;
             EpStatus episode_stat = EpStatus.ISR_EP_NULL;
@@ -296,6 +296,7 @@ namespace iFlyDotNet
             Marshal.Copy(e.Buffer, 0, data, e.BytesRecorded);
             ret = ASRDll.QISRAudioWrite(sess_id, data, (uint)e.BytesRecorded, audio_stat,
                 ref episode_stat, ref srec_stat);
+            Marshal.FreeHGlobal(data);
             if (ret != 0) throw new Exception("QISRAudioWrite err,errCode=" + ((ErrorCode)ret).ToString("G"));
             if (srec_stat == RecogStatus.ISR_REC_STATUS_SUCCESS)
                 {
@@ -303,13 +304,10 @@ namespace iFlyDotNet
                     if (src_result != IntPtr.Zero)
                      {
                          string rs = iFlyTTS.Ptr2Str(src_result);
-                         DataArrived.Invoke(this, new DataArrivedEventArgs(rs));
+                         DataArrived?.Invoke(this, new DataArrivedEventArgs(rs));
                          Console.WriteLine("服务器返回部分结果！-->" + rs);
                      }
                 }
-            // This sleep holds up the recording callback for half a second on each block.
-            System.Threading.Thread.Sleep(500);
-            Marshal.FreeHGlobal(data);
         }
         private class ASRDll
         {

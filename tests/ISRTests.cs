@@ -63,7 +63,8 @@ public class ISRTests
         Assert.Contains("forward", string.Concat(results));
     }
 
-    // The microphone stand-in hears the recording that WAVEIN_FILE names, then silence.
+    // The microphone stand-in hears the recording that WAVEIN_FILE names (2.8 s), then silence;
+    // the words come soon after they are spoken, with no recorded block held up.
     [Fact]
     public void RecordingBringsTheWordsAndEnds()
     {
@@ -74,7 +75,7 @@ public class ISRTests
         var isr = Open(results, ended);
         isr.DataArrived += (s, e) => { if (e.result.Contains("forward")) heard.Set(); };
         isr.StartRecoding();
-        Assert.True(heard.WaitOne(60000));
+        Assert.True(heard.WaitOne(8000));
         isr.StopRecoding();
         Assert.True(ended.WaitOne(0));
     }
@@ -82,13 +83,14 @@ public class ISRTests
     [Theory]
     [InlineData("/nonexistent/audio.wav")]
     [InlineData(Data + "goforward.raw")]
-    public void UnusableFileEndsWithoutOutput(string file)
+    public void UnusableFileFailsWithoutOutput(string file)
     {
         var results = new List<string>();
         var ended = new ManualResetEvent(false);
         string outFile = Path.Combine(Path.GetTempPath(), "unusable.txt");
         File.Delete(outFile);
-        Open(results, ended).Audio2Txt(file, outFile);
+        var isr = Open(results, ended);
+        Assert.Throws<Exception>(() => isr.Audio2Txt(file, outFile));
         Assert.True(ended.WaitOne(0));
         Assert.Empty(results);
         Assert.False(File.Exists(outFile));
