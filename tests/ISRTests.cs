@@ -21,7 +21,7 @@ public class ISRTests
         return pcm;
     }
 
-    // Subscribes to both events, as a caller must before converting.
+    // Subscribes to both events, as a caller does before converting.
     static iFlyISR Open(List<string> results, ManualResetEvent ended)
     {
         var isr = new iFlyISR(Login, Params);
