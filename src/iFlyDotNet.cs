@@ -134,7 +134,7 @@ namespace iFlyDotNet
                     data = Marshal.AllocHGlobal(BUFFER_NUM);
                     int buffLen=0;
                     AudioStatus audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_CONTINUE;
-                    EpStatus episode_stat = EpStatus.ISR_EP_NULL;
+                    EpStatus ep_stat = EpStatus.ISR_EP_NULL;
                     RecogStatus srec_stat = RecogStatus.ISR_REC_NULL, rec_stat=RecogStatus.ISR_REC_NULL;
 
                     #region 写音频
@@ -145,7 +145,7 @@ namespace iFlyDotNet
                         // to the engine, so stale bytes left from an earlier, longer read on the
                         // final short chunk are never sent.
                         Marshal.Copy(bs, 0, data, bs.Length);//字节数组-->非托管地址
-                        ret = ASRDll.QISRAudioWrite(sess_id, data, (uint)buffLen, audio_stat, ref episode_stat, ref srec_stat);
+                        ret = ASRDll.QISRAudioWrite(sess_id, data, (uint)buffLen, audio_stat, ref ep_stat, ref srec_stat);
                         if (ret != 0)
                         {
                             fs.Close();
@@ -179,7 +179,7 @@ namespace iFlyDotNet
                     // length is 1, so one byte from the still-allocated buffer goes with it; the
                     // buffer is freed in the finally block.
                     ret = ASRDll.QISRAudioWrite(sess_id, data, 1, audio_stat,
-                            ref episode_stat, ref srec_stat);
+                            ref ep_stat, ref srec_stat);
 
                     if (ret != 0) throw new Exception("QISRAudioWrite write last audio err,errCode=" + ((ErrorCode)ret).ToString("G"));
 
@@ -244,13 +244,13 @@ namespace iFlyDotNet
             wis.StopRecording();///结束录音事件都要干的事情
             #region 音频数据写入结束
             AudioStatus audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_LAST;
-            EpStatus episode_stat = EpStatus.ISR_EP_NULL;
+            EpStatus ep_stat = EpStatus.ISR_EP_NULL;
             RecogStatus srec_stat = RecogStatus.ISR_REC_NULL, rec_stat = RecogStatus.ISR_REC_NULL;
             int ret = 0;
             // Live recording is closed with an empty write flagged LAST; null data and zero length
             // tell the engine no more audio follows.
             ret = ASRDll.QISRAudioWrite(sess_id, IntPtr.Zero, 0, audio_stat,//数据为0，缓冲大小为0。
-                    ref episode_stat, ref srec_stat);
+                    ref ep_stat, ref srec_stat);
             if (ret != 0) throw new Exception("QISRAudioWrite write last audio err,errCode=" + ((ErrorCode)ret).ToString("G"));
             #endregion
 
@@ -291,11 +291,11 @@ namespace iFlyDotNet
             // The allocation is freed as soon as QISRAudioWrite has taken the audio.
             IntPtr data = Marshal.AllocHGlobal(e.BytesRecorded);
             AudioStatus audio_stat = AudioStatus.ISR_AUDIO_SAMPLE_CONTINUE;
-            EpStatus episode_stat = EpStatus.ISR_EP_NULL;
+            EpStatus ep_stat = EpStatus.ISR_EP_NULL;
             RecogStatus srec_stat = RecogStatus.ISR_REC_NULL, rec_stat = RecogStatus.ISR_REC_NULL;
             Marshal.Copy(e.Buffer, 0, data, e.BytesRecorded);
             ret = ASRDll.QISRAudioWrite(sess_id, data, (uint)e.BytesRecorded, audio_stat,
-                ref episode_stat, ref srec_stat);
+                ref ep_stat, ref srec_stat);
             Marshal.FreeHGlobal(data);
             if (ret != 0) throw new Exception("QISRAudioWrite err,errCode=" + ((ErrorCode)ret).ToString("G"));
             if (srec_stat == RecogStatus.ISR_REC_STATUS_SUCCESS)
