@@ -85,10 +85,8 @@ namespace iFlyDotNet
             ret = ASRDll.QISRInit(c1);//语音识别的登录，参数c1
             if (ret != 0) throw new Exception("QISP初始化失败，错误代码:" + ((ErrorCode)ret).ToString("G"));
 
-            string grammarList = c2;//参数c2
-
             IntPtr pss = ASRDll.QISRSessionBegin
-                (String.Empty, grammarList, ref ret);
+                (String.Empty, c2, ref ret);//参数c2
             sess_id = iFlyTTS.Ptr2Str(pss);
 
             if (ret != 0) throw new Exception("QISRSessionBegin失败，错误代码:" + ((ErrorCode)ret).ToString("G"));
