@@ -146,7 +146,6 @@ namespace iFlyDotNet
                         ret = ASRDll.QISRAudioWrite(sess_id, data, (uint)buffLen, audio_stat, ref ep_stat, ref srec_stat);
                         if (ret != 0)
                         {
-                            fs.Close();
                             throw new Exception("QISRAudioWrite err,errCode=" + ((ErrorCode)ret).ToString("G"));
                         }
 
